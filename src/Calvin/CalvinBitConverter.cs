@@ -146,7 +146,8 @@ namespace Zensaro.Data.Calvin
     public byte[] GetBytes(object n)
     {
       byte[] result = new byte[Marshal.SizeOf(n)];
-      object[] buf = { n };
+      Array buf = Array.CreateInstance(n.GetType(), 1);
+      buf.SetValue(n, 0);
       Copy(result, 0, result.Length, buf);
       return result;
     }
@@ -157,7 +158,8 @@ namespace Zensaro.Data.Calvin
     /// </summary>
     public void SetBytes(byte[] des, int index, object n)
     {
-      object[] buf = { n };
+      Array buf = Array.CreateInstance(n.GetType(), 1);
+      buf.SetValue(n, 0);
       int size = Marshal.SizeOf(n);
       Copy(des, index, size, buf);
     }
@@ -420,7 +422,7 @@ namespace Zensaro.Data.Calvin
     /// <param name="index">The index.</param>
     /// <param name="count">The count.</param>
     /// <param name="buf">The buf.</param>
-    void Copy<T>(byte[] result, int index, int count, T[] buf)
+    void Copy(byte[] result, int index, int count, Array buf)
     {
       // Copies first and reverses afterwards, and only the count bytes just written, so bytes
       // elsewhere in result are left as they were.

@@ -2078,8 +2078,8 @@ namespace Zensaro.Data.Calvin
                 }
 
                 int rowCount = d - c + 1;
-                stream.Position = dataSetInfo.DataOffset + dataSetInfo.RowSize * bufferRowIndex;
-                stream.Write(buffer, 0, dataSetInfo.RowSize * rowCount);
+                stream.Position = dataSetInfo.DataOffset + dataSetInfo.RowSize * (bufferRowIndex + c);
+                stream.Write(buffer, dataSetInfo.RowSize * c, dataSetInfo.RowSize * rowCount);
                 for (int e = 0; e < bufferRowCount; e++)
                 {
                     rowDirty[e] = false;

@@ -668,7 +668,7 @@ namespace Zensaro.Data.Hdf5
                     }
                     else if (dest.Length == sizeof(byte))
                     {
-                        oVal = sign == H5T.Sign.NONE ? (object)(UInt32)dest[0] : (Int32)dest[0];
+                        oVal = sign == H5T.Sign.NONE ? (object)(UInt32)dest[0] : (Int32)(SByte)dest[0];
                     }
                     break;
                 case H5T.H5TClass.BITFIELD:

@@ -106,9 +106,9 @@ namespace Zensaro.Data.Hdf5
                 short type = 0;
                 if (Int16.TryParse(val.ToString(), out type) )
                 {
-                    // Values outside 0..35 stay numeric, so a "type" column may hold a mix of
+                    // Values outside 0..34 stay numeric, so a "type" column may hold a mix of
                     // names and numbers.
-                    if (type >= 0 && type <= 35)
+                    if (type >= 0 && type < AptDtype2string.Length)
                     {
                         return (AptDtype2string[type] );
                     }

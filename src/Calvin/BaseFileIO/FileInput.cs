@@ -15,7 +15,7 @@ namespace Zensaro.Data.Calvin.BaseFileIO
         /// </summary>
         public static sbyte ReadInt8(BinaryReader input)
         {
-            return Convert.ToSByte(input.ReadByte());
+            return unchecked((sbyte)input.ReadByte());
         }
 
         /// <summary> Read a 16 bit integer from stream.
