@@ -20,12 +20,15 @@ namespace Zensaro.Data.Example
                 return 2;
             }
 
-            using (FileStream stream = File.OpenRead(args[0]))
+            if (File.Exists(args[0]))
             {
-                if (CalvinProcessor.IsCalvinFormat(stream))
+                using (FileStream stream = File.OpenRead(args[0]))
                 {
-                    PrintCalvin(stream);
-                    return 0;
+                    if (CalvinProcessor.IsCalvinFormat(stream))
+                    {
+                        PrintCalvin(stream);
+                        return 0;
+                    }
                 }
             }
 

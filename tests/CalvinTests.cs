@@ -138,13 +138,15 @@ namespace Zensaro.Data.Tests
 
             using (IDataSetCursor cursor = processor.OpenDataSet("G", "S", 2, true))
             {
-                List<object> seen = new List<object>();
+                List<string> names = new List<string>();
+                List<uint> numbers = new List<uint>();
                 while (cursor.NextRow())
                 {
-                    seen.Add(cursor.GetColumnValueObject(WStringCol));
-                    seen.Add(cursor.GetColumnValue(UIntCol));
+                    names.Add((string)cursor.GetColumnValueObject(WStringCol));
+                    numbers.Add(cursor.GetColumnValue(UIntCol));
                 }
-                Assert.Equal(new object[] { "wide0", 3000000000u, "wide1", 3000000001u, "wide2", 3000000002u }, seen);
+                Assert.Equal(new[] { "wide0", "wide1", "wide2" }, names, StringComparer.Ordinal);
+                Assert.Equal(new[] { 3000000000u, 3000000001u, 3000000002u }, numbers);
             }
 
             Assert.True(processor.HasDataGroup("G"));
@@ -423,6 +425,8 @@ namespace Zensaro.Data.Tests
             FileOutput.WriteString8(writer, "abc", 6);
             FileOutput.WriteString16(writer, "xyz");
             FileOutput.WriteBlob(writer, new byte[] { 1, 2, 3 });
+            FileOutput.WriteBlob(writer, new byte[] { 1, 2 }, 4);
+            FileOutput.WriteInt32(writer, 77);
             Assert.Throws<ApplicationException>(() => FileOutput.WriteString8(writer, "toolong", 2));
 
             stream.Position = 0;
@@ -439,6 +443,9 @@ namespace Zensaro.Data.Tests
             byte[] blob;
             Assert.Equal(3, FileInput.ReadBlob(reader, out blob));
             Assert.Equal(new byte[] { 1, 2, 3 }, blob);
+            Assert.Equal(4, FileInput.ReadBlob(reader, out blob));
+            Assert.Equal(new byte[] { 1, 2, 0, 0 }, blob);
+            Assert.Equal(77, FileInput.ReadInt32(reader));
         }
 
         [Fact]

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using PureHDF;
 using Xunit;
 using Zensaro.Data.Hdf5;
@@ -104,7 +105,7 @@ namespace Zensaro.Data.Tests
             {
                 ["strings"] = new[] { "x", "yy", "zzz" },
                 ["group"] = new H5Group { ["mixed"] = mixed, ["sub"] = new H5Group { ["values"] = new[] { 1, 2, 3 } } },
-            });
+            }, new H5WriteOptions(FieldStringLengthMapper: field => field.GetCustomAttribute<H5StringLengthAttribute>()?.Length));
         }
 
         [Theory]
@@ -191,16 +192,17 @@ namespace Zensaro.Data.Tests
             Assert.Null(reader.GetAllSubGroups("nope"));
 
             DataTable strings = reader.ReadDataTable("/", "strings");
-            Assert.Equal(new object[] { "x", "yy", "zzz" }, strings.Rows.Cast<DataRow>().Select(r => r[0]));
+            Assert.Equal(new[] { "x", "yy", "zzz" }, strings.Rows.Cast<DataRow>().Select(r => (string)r[0]), StringComparer.Ordinal);
             Assert.Equal(3, reader.GetDataSetTableRowCount("/", "strings"));
 
             DataTable mixed = reader.ReadDataTable("group", "mixed");
             Assert.Equal(new[] { "count", "flags", "ratio", "weight", "small", "name", "code" }, mixed.Columns.Cast<DataColumn>().Select(c => c.ColumnName));
-            Assert.Equal(new object[] { "-7", "4000000000", "0.5", "2.25", "-1", "alpha", "AB" }, mixed.Rows[0].ItemArray);
-            Assert.Equal(new object[] { "8", "1", "-1.5", "10000000000", "100", "beta", "CDEFGH" }, mixed.Rows[1].ItemArray);
+            Assert.Equal(new[] { "-7", "4000000000", "0.5", "2.25", "-1", "alpha", "AB" }, mixed.Rows[0].ItemArray.Cast<string>(), StringComparer.Ordinal);
+            Assert.Equal(new[] { "8", "1", "-1.5", "10000000000", "100", "beta", "CDEFGH" }, mixed.Rows[1].ItemArray.Cast<string>(), StringComparer.Ordinal);
 
             SimpleTable simple = reader.ReadDataTableToSimpleTable("group", "mixed");
-            Assert.Equal(new object[] { -7, 4000000000u, 0.5f, 2.25, -1, "alpha", "AB" }, simple.Rows[0]);
+            Assert.Equal(new object[] { -7, 4000000000u, 0.5f, 2.25, -1 }, simple.Rows[0].Take(5));
+            Assert.Equal(new[] { "alpha", "AB" }, simple.Rows[0].Skip(5).Cast<string>(), StringComparer.Ordinal);
             Assert.Equal("mixed", simple.TableName);
 
             Assert.Equal(new[] { "mixed", "values" }, reader.ReadDataSet("group").Tables.Cast<DataTable>().Select(t => t.TableName));
@@ -221,7 +223,8 @@ namespace Zensaro.Data.Tests
                 DataTable mixed = reader.ReadDataTableWithTypes("group", "mixed");
                 Assert.Equal(new[] { typeof(int), typeof(uint), typeof(float), typeof(double), typeof(sbyte), typeof(string), typeof(string) },
                     mixed.Columns.Cast<DataColumn>().Select(c => c.DataType));
-                Assert.Equal(new object[] { -7, 4000000000u, 0.5f, 2.25, (sbyte)-1, "alpha", "AB" }, mixed.Rows[0].ItemArray);
+                Assert.Equal(new object[] { -7, 4000000000u, 0.5f, 2.25, (sbyte)-1 }, mixed.Rows[0].ItemArray.Take(5));
+                Assert.Equal(new[] { "alpha", "AB" }, mixed.Rows[0].ItemArray.Skip(5).Cast<string>(), StringComparer.Ordinal);
                 Assert.Equal(typeof(uint), reader.ReadDataTableWithTypes("sub", "values").Columns[0].DataType);
             }
         }
@@ -229,11 +232,26 @@ namespace Zensaro.Data.Tests
         [Fact]
         public void GenericReaderReadsFixedLengthStringDataSets()
         {
-            string path = Write("fixed.h5", new H5File { ["codes"] = new[] { "ab", "cdef" } }, new H5WriteOptions(DefaultStringLength: 6));
+            string path = Write("fixed.h5", new H5File { ["codes"] = new[] { "one", "three", "" } }, new H5WriteOptions(DefaultStringLength: 8));
             using (Hdf5GenericFileReader reader = new Hdf5GenericFileReader())
             {
                 Assert.True(reader.Open(path));
-                Assert.Equal(new object[] { "ab", "cdef" }, reader.ReadDataTable("/", "codes").Rows.Cast<DataRow>().Select(r => r[0]));
+                Assert.Equal(new[] { "one", "three", "" }, reader.ReadDataTable("/", "codes").Rows.Cast<DataRow>().Select(r => (string)r[0]), StringComparer.Ordinal);
+                Assert.Equal(new[] { "one", "three", "" }, reader.ReadDataTableToSimpleTable("/", "codes").Rows.Select(r => (string)r[0]), StringComparer.Ordinal);
+            }
+        }
+
+        [Fact]
+        public void GenericReaderCountsEveryElementOfATwoDimensionalDataSet()
+        {
+            string path = Write("matrix.h5", new H5File { ["matrix"] = new[,] { { 1, 2 }, { 3, 4 }, { 5, 6 } } });
+            using (Hdf5GenericFileReader reader = new Hdf5GenericFileReader())
+            {
+                Assert.True(reader.Open(path));
+                Assert.Equal(6, reader.GetDataSetTableRowCount("/", "matrix"));
+                Assert.Equal(new[] { "1", "2", "3", "4", "5", "6" }, reader.ReadDataTable("/", "matrix").Rows.Cast<DataRow>().Select(r => r[0].ToString()));
+                Assert.Equal(new object[] { 1u, 2u, 3u, 4u, 5u, 6u }, reader.ReadDataTableWithTypes("/", "matrix").Rows.Cast<DataRow>().Select(r => r[0]));
+                Assert.Equal(new object[] { 1u, 2u, 3u, 4u, 5u, 6u }, reader.ReadDataTableToSimpleTable("/", "matrix").Rows.Select(r => r[0]));
             }
         }
 

@@ -616,8 +616,8 @@ namespace Zensaro.Data.Hdf5
                     {
                         oVal = System.Text.Encoding.ASCII.GetString(dest);
                     }
-                    int indx = oVal == null ? -1 : oVal.ToString().IndexOf("\0");
-                    if (indx > 0)
+                    int indx = oVal == null ? -1 : oVal.ToString().IndexOf('\0');
+                    if (indx >= 0)
                     {
                         oVal = oVal.ToString().Substring(0, indx);
                     }
@@ -688,10 +688,10 @@ namespace Zensaro.Data.Hdf5
 
         protected long CalculateCnt(long[] dims)
         {
-            long cnt = 0;
+            long cnt = 1;
             for (int i = 0; i < dims.Length; i++)
             {
-                cnt = cnt + dims[i];
+                cnt = cnt * dims[i];
             }
             return cnt;
         }

@@ -108,6 +108,7 @@ namespace Zensaro.Data.Calvin.BaseFileIO
 				reserve = value.Length;
 			WriteInt32(output, reserve);
 			output.Write(value);
+			output.Write(new byte[reserve - value.Length]);
 		}
 		#endregion
 
