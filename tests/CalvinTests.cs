@@ -153,6 +153,7 @@ namespace Zensaro.Data.Tests
             Assert.False(processor.HasDataGroup("H"));
             Assert.True(processor.HasDataSet("G", "F"));
             Assert.False(processor.HasDataSet("G", "X"));
+            Assert.False(processor.HasDataSet("H", "F"));
             Assert.Equal(2u, processor.GetDataSetRowCount("G", "F"));
             Assert.Equal(new[] { "S", "F" }, processor.GetCalvinData().DataGroups["G"].DataSets.Select(s => s.Name));
 
@@ -175,6 +176,16 @@ namespace Zensaro.Data.Tests
                 cursor.SetColumnValue(FloatCol, 9f);
             }
             Assert.Equal(new[] { 0f, 9f }, Floats(stream));
+
+            using (IDataSetCursor cursor = Open(stream, out data).OpenDataSet("G", "S"))
+            {
+                cursor.Row = 0;
+                cursor.SetColumnValue(StringCol, "longer than ten");
+                cursor.SetColumnValue(WStringCol, "wider than ten");
+            }
+            IDictionary<IColumn, Array> values = Open(stream, out data).ReadColumnValues("G", "S");
+            Assert.Equal(new[] { "longer tha", "row1", "row2" }, values.GetColumnValues(StringCol), StringComparer.Ordinal);
+            Assert.Equal(new[] { "wider than", "wide1", "wide2" }, values.GetColumnValues(WStringCol), StringComparer.Ordinal);
         }
 
         [Fact]
@@ -291,6 +302,15 @@ namespace Zensaro.Data.Tests
             Assert.False(SpecializedCalvinParameterReader.FindParameter(stream, "absent", out parameter));
             Assert.Null(parameter);
 
+            // A position cached in a longer file lies past the end of a short one.
+            DataHeader small = new DataHeader("small");
+            small.Parameters.SetFloatParameter("p-float", 2.5f);
+            MemoryStream shortFile = new MemoryStream();
+            CalvinProcessor.CreateCalvinData(shortFile, small);
+            Assert.True(SpecializedCalvinParameterReader.FindParameter(stream, "p-float", out parameter));
+            Assert.True(SpecializedCalvinParameterReader.FindParameter(shortFile, "p-float", out parameter));
+            Assert.Equal(2.5f, parameter.ValueObject);
+
             string fileIdentifier;
             Assert.True(SpecializedCalvinParameterReader.GetFileIdentifier(stream, out fileIdentifier));
             Assert.Equal(FileId, fileIdentifier);
@@ -380,6 +400,9 @@ namespace Zensaro.Data.Tests
             byte[] wide = CalvinStringConverter.GetBytes("abc");
             Assert.Equal(new byte[] { 0, 0, 0, 3, 0, (byte)'a' }, wide.Take(6));
             Assert.Equal("abc", CalvinStringConverter.GetString(wide));
+            Assert.Equal("ab", CalvinStringConverter.GetString(CalvinStringConverter.GetBytes("ab", 5)));
+            Assert.Equal("abc", CalvinStringConverter.GetString(CalvinStringConverter.GetBytes("abcdef", 3)));
+            Assert.Equal("abc", CalvinStringConverter.GetAsciiString(CalvinStringConverter.GetAsciiBytes("abcdef", 3)));
             byte[] ascii = CalvinStringConverter.GetAsciiBytes("ab", 5);
             Assert.Equal(9, ascii.Length);
             Assert.Equal("ab", CalvinStringConverter.GetAsciiString(ascii));

@@ -104,7 +104,7 @@ namespace Zensaro.Data.Tests
             return Write("generic.h5", new H5File
             {
                 ["strings"] = new[] { "x", "yy", "zzz" },
-                ["group"] = new H5Group { ["mixed"] = mixed, ["sub"] = new H5Group { ["values"] = new[] { 1, 2, 3 } } },
+                ["group"] = new H5Group { ["mixed"] = mixed, ["sub"] = new H5Group { ["values"] = new[] { 1, -2, 3 } } },
             }, new H5WriteOptions(FieldStringLengthMapper: field => field.GetCustomAttribute<H5StringLengthAttribute>()?.Length));
         }
 
@@ -169,7 +169,8 @@ namespace Zensaro.Data.Tests
                 Assert.Equal("other", reader.GetParameterValue("name"));
                 Assert.Equal("last", reader.GetParameterValue("name", "sfield_PA_setinfo"));
                 Assert.Equal("0.5", reader.GetParameterValue("ratio"));
-                Assert.True(reader.ContainParameter("absent", "other"));
+                Assert.True(reader.ContainParameter("name", "other"));
+                Assert.False(reader.ContainParameter("absent", "other"));
                 Assert.False(reader.ContainParameter("absent"));
                 Assert.Equal(6, reader.GetAllParameters().Count);
                 Assert.Equal(new KeyValuePair<string, string>("name", "other"), reader.GetAllParameters("other").Single());
@@ -209,7 +210,8 @@ namespace Zensaro.Data.Tests
             Assert.Empty(reader.ReadDataSet("group", false).Tables);
             Assert.Single(reader.ReadDataSet("mixed", false).Tables);
             Assert.Equal(new[] { "mixed", "values", "strings" }, reader.ReadDataSetToSimpleTableSet("/").Tables.Select(t => t.TableName));
-            Assert.Equal(new object[] { 1u, 2u, 3u }, reader.ReadDataSetToSimpleTableSet("values", false).Tables.Single().Rows.Select(r => r[0]));
+            Assert.Equal(new object[] { 1, -2, 3 }, reader.ReadDataSetToSimpleTableSet("values", false).Tables.Single().Rows.Select(r => r[0]));
+            Assert.Equal(new[] { "1", "-2", "3" }, reader.ReadDataTable("sub", "values").Rows.Cast<DataRow>().Select(r => (string)r[0]));
             reader.Dispose();
             Assert.Null(reader.ReadDataTable("/", "strings"));
         }
@@ -225,7 +227,7 @@ namespace Zensaro.Data.Tests
                     mixed.Columns.Cast<DataColumn>().Select(c => c.DataType));
                 Assert.Equal(new object[] { -7, 4000000000u, 0.5f, 2.25, (sbyte)-1 }, mixed.Rows[0].ItemArray.Take(5));
                 Assert.Equal(new[] { "alpha", "AB" }, mixed.Rows[0].ItemArray.Skip(5).Cast<string>(), StringComparer.Ordinal);
-                Assert.Equal(typeof(uint), reader.ReadDataTableWithTypes("sub", "values").Columns[0].DataType);
+                Assert.Equal(new object[] { 1, -2, 3 }, reader.ReadDataTableWithTypes("sub", "values").Rows.Cast<DataRow>().Select(r => r[0]));
             }
         }
 
@@ -250,8 +252,8 @@ namespace Zensaro.Data.Tests
                 Assert.True(reader.Open(path));
                 Assert.Equal(6, reader.GetDataSetTableRowCount("/", "matrix"));
                 Assert.Equal(new[] { "1", "2", "3", "4", "5", "6" }, reader.ReadDataTable("/", "matrix").Rows.Cast<DataRow>().Select(r => r[0].ToString()));
-                Assert.Equal(new object[] { 1u, 2u, 3u, 4u, 5u, 6u }, reader.ReadDataTableWithTypes("/", "matrix").Rows.Cast<DataRow>().Select(r => r[0]));
-                Assert.Equal(new object[] { 1u, 2u, 3u, 4u, 5u, 6u }, reader.ReadDataTableToSimpleTable("/", "matrix").Rows.Select(r => r[0]));
+                Assert.Equal(new object[] { 1, 2, 3, 4, 5, 6 }, reader.ReadDataTableWithTypes("/", "matrix").Rows.Cast<DataRow>().Select(r => r[0]));
+                Assert.Equal(new object[] { 1, 2, 3, 4, 5, 6 }, reader.ReadDataTableToSimpleTable("/", "matrix").Rows.Select(r => r[0]));
             }
         }
 

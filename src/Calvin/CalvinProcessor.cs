@@ -482,7 +482,7 @@ namespace Zensaro.Data.Calvin
             string name = ReadWString();
             int size = ReadInt();
 
-            byte[] bytes = new byte[size];
+            byte[] bytes = new byte[Math.Max(size, 0)];
 
             if (size > 0)
             {
@@ -1281,6 +1281,10 @@ namespace Zensaro.Data.Calvin
         /// <returns><c>true</c> if the data group and data set are present; <c>false</c> otherwise.</returns>
         public bool HasDataSet(string dataGroupName, string dataSetName)
         {
+            if (!HasDataGroup(dataGroupName))
+            {
+                return false;
+            }
             DataGroupInfo dataGroupInfo = GetDataGroupInfo(dataGroupName);
             foreach (DataSetInfo dataSetInfo in dataGroupInfo.DataSetInfos)
             {
@@ -2031,7 +2035,7 @@ namespace Zensaro.Data.Calvin
                 {
                     int bytesToCopy = dataSetInfo.RowSize * rowCount;
                     calvinProcessor.stream.Position = pos;
-                    stream.Read(buffer, 0, bytesToCopy);
+                    Data.ReadAll(stream, buffer, 0, bytesToCopy);
                 }
                 if (!_readOnly)
                 {

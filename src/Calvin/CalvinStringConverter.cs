@@ -40,8 +40,7 @@ namespace Zensaro.Data.Calvin
             // allocates 2*5 + 4 = 14 bytes.
             byte[] result = new byte[2 * length + (1 * sizeof(int))];
 
-            // The buffer is sized from length, but the whole of s is encoded, so s must not be
-            // longer than length or the encoder runs past the end.
+            // Only the first length characters of s are encoded, so they fit the buffer.
             GetBytes(s, length, result, 0);
 
             return result;
@@ -75,7 +74,7 @@ namespace Zensaro.Data.Calvin
             LittleToBigEndianConverter.Instance.GetBytes(length, result, index);
 
             // The text starts 4 bytes after index, just past the big-endian length prefix.
-            Encoding.BigEndianUnicode.GetBytes(s, 0, s.Length, result, index + 4);
+            Encoding.BigEndianUnicode.GetBytes(s, 0, Math.Min(s.Length, length), result, index + 4);
         }
 
         /// <summary> Converts the given <c>string</c> to a byte buffer which can be written out
@@ -134,7 +133,7 @@ namespace Zensaro.Data.Calvin
 
             // Each character becomes one byte, so non-ASCII characters do not keep their original
             // value.
-            Encoding.ASCII.GetBytes(s, 0, s.Length, result, index + 4);
+            Encoding.ASCII.GetBytes(s, 0, Math.Min(s.Length, length), result, index + 4);
 
             // pad with NULL terminator
             if (s.Length < length)
@@ -171,8 +170,7 @@ namespace Zensaro.Data.Calvin
         {
             // The prefix counts UTF-16 characters, so it is doubled to get the byte count.
             int length = BigToLittleEndianConverter.Instance.ToInt32(b, index);
-            // Skips the 4-byte prefix. Unlike the ASCII path, nulls are not stripped, so padding
-            // characters stay in the result.
+            // Skips the 4-byte prefix. As on the ASCII path, the text is cut at the first null.
             return GetString(b, 4 + index, length * 2);
         }
 
@@ -189,7 +187,7 @@ namespace Zensaro.Data.Calvin
         {
             // The count must be even. With an odd count the last byte cannot form a whole UTF-16
             // unit and is decoded as a replacement character.
-            return Encoding.BigEndianUnicode.GetString(b, index, count);
+            return RemoveNull(Encoding.BigEndianUnicode.GetString(b, index, count));
         }
 
         /// <summary>

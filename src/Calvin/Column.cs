@@ -601,9 +601,8 @@ namespace Zensaro.Data.Calvin
         /// <param name="value"> the value. </param>
         public override void SetValue(byte[] bytes, int index, string value)
         {
-            // The value has to fit in the column's Size; a longer value is handed to
-            // SetCalvinString without being cut first.
-            Calvin.SetCalvinString(bytes, index, value);
+            // Size holds the 4-byte prefix and one byte a character, so a longer value is cut to fit.
+            Calvin.SetCalvinString(bytes, index, value.Length > Size - 4 ? value.Substring(0, Size - 4) : value);
         }
     }
 
@@ -644,9 +643,9 @@ namespace Zensaro.Data.Calvin
         /// <param name="value"> the value. </param>
         public override void SetValue(byte[] bytes, int index, string value)
         {
-            // A wide string uses two bytes per character, so Size must leave room for twice the
-            // character count.
-            Calvin.SetCalvinWString(bytes, index, value);
+            // A wide string uses two bytes per character after the 4-byte prefix, so a longer value
+            // is cut to (Size - 4) / 2 characters.
+            Calvin.SetCalvinWString(bytes, index, value.Length > (Size - 4) / 2 ? value.Substring(0, (Size - 4) / 2) : value);
         }
     }
 }

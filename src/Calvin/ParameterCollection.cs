@@ -35,10 +35,8 @@ namespace Zensaro.Data.Calvin
             this.parameterMap = new Dictionary<string, IParameter>();
             foreach (var p in parameters)
             {
-                this.parameters.Add(p);
-                // A duplicate name in the input leaves both entries in the list but keeps only the
-                // last in the map, unlike Add, which replaces the earlier entry.
-                this.parameterMap[p.Name] = p;
+                // As with Add, a later parameter replaces an earlier one of the same name.
+                Add(p);
             }
         }
 

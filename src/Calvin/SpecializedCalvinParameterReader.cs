@@ -83,7 +83,13 @@ namespace Zensaro.Data.Calvin
             }
             catch (Exception)
             {
-                _cachedParameter = null;
+                if (_cachedParameter != null)
+                {
+                    _cachedParameter = null;
+
+                    // The cached position does not fit this stream: redo from the beginning
+                    return FindParameter(stream, parameterName, out parameter);
+                }
                 parameter = null;
 
                 return false;

@@ -86,7 +86,9 @@ namespace Zensaro.Data.Hdf5
 
         public virtual bool Open(string fileName, ref Hdf5FileType fileType)
         {
-            return Open(fileName);
+            bool flag = Open(fileName);
+            fileType = _fileType;
+            return flag;
         }
 
         public virtual void Close()
@@ -903,6 +905,7 @@ namespace Zensaro.Data.Hdf5
                 long spaceSize = typeSize * cnt;
 
                 bool isVariableString = H5T.isVariableString(dsTypeId);
+                H5T.Sign sign = typeClass == H5T.H5TClass.INTEGER ? H5T.getSign(dsTypeId) : H5T.Sign.NONE;
 
                 if (typeClass == H5T.H5TClass.COMPOUND)
                 {
@@ -918,7 +921,7 @@ namespace Zensaro.Data.Hdf5
                         object[] dr = dt.NewRow();
                         byte[] ba2 = new byte[typeSize];
                         MyCopy(ba, rec * typeSize, typeSize, ba2);
-                        dr[0] = BytesToVal(typeClass, isVariableString, ba2, "", H5T.Sign.NONE, H5T.Order.LE, 0);
+                        dr[0] = BytesToVal(typeClass, isVariableString, ba2, "", sign, H5T.Order.LE, 0);
                         dt.Rows.Add(dr);
                     }
                 }
@@ -970,6 +973,7 @@ namespace Zensaro.Data.Hdf5
                 long spaceSize = typeSize * cnt;
 
                 bool isVariableString = H5T.isVariableString(dsTypeId);
+                H5T.Sign sign = typeClass == H5T.H5TClass.INTEGER ? H5T.getSign(dsTypeId) : H5T.Sign.NONE;
 
                 if (typeClass == H5T.H5TClass.COMPOUND)
                 {
@@ -985,7 +989,7 @@ namespace Zensaro.Data.Hdf5
                         DataRow dr = dt.NewRow();
                         byte[] ba2 = new byte[typeSize];
                         MyCopy(ba, rec * typeSize, typeSize, ba2);
-                        dr[0] = BytesToVal(typeClass, isVariableString, ba2, "", H5T.Sign.NONE, H5T.Order.LE, 0);
+                        dr[0] = BytesToVal(typeClass, isVariableString, ba2, "", sign, H5T.Order.LE, 0);
                         dt.Rows.Add(dr);
                     }
                 }
@@ -1036,6 +1040,7 @@ namespace Zensaro.Data.Hdf5
                 long spaceSize = typeSize * cnt;
 
                 bool isVariableString = H5T.isVariableString(dsTypeId);
+                H5T.Sign sign = typeClass == H5T.H5TClass.INTEGER ? H5T.getSign(dsTypeId) : H5T.Sign.NONE;
 
                 if (typeClass == H5T.H5TClass.COMPOUND)
                 {
@@ -1043,7 +1048,7 @@ namespace Zensaro.Data.Hdf5
                 }
                 else
                 {
-                    dt.Columns.Add(table, GetTypeFromH5TClass(typeClass, H5T.Sign.NONE, typeSize));
+                    dt.Columns.Add(table, GetTypeFromH5TClass(typeClass, sign, typeSize));
                     byte[] ba = new byte[spaceSize];
                     H5D.read(dsId, typeId, new H5Array<byte>(ba));
                     for (int rec = 0; rec < cnt; rec++)
@@ -1051,7 +1056,7 @@ namespace Zensaro.Data.Hdf5
                         DataRow dr = dt.NewRow();
                         byte[] ba2 = new byte[typeSize];
                         MyCopy(ba, rec * typeSize, typeSize, ba2);
-                        dr[0] = BytesToVal(typeClass, isVariableString, ba2, "", H5T.Sign.NONE, H5T.Order.LE, 0);
+                        dr[0] = BytesToVal(typeClass, isVariableString, ba2, "", sign, H5T.Order.LE, 0);
                         dt.Rows.Add(dr);
                     }
                 }

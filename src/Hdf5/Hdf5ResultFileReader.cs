@@ -237,8 +237,8 @@ namespace Zensaro.Data.Hdf5
             value = null;
 
             DataTable dt = null;
-            // With a group name, the last matching row wins, and true is returned whenever the
-            // table exists, even when the key is absent or the table has no key/val columns.
+            // With a group name, the last matching row wins, and true is returned only when a row
+            // matched.
             if (!String.IsNullOrEmpty(groupName))
             {
                 dt = GetParameterTable(groupName);
@@ -254,7 +254,7 @@ namespace Zensaro.Data.Hdf5
                             }
                         }
                     }
-                    return true;
+                    return value != null;
                 }
             }
             else
@@ -314,10 +314,9 @@ namespace Zensaro.Data.Hdf5
             else
             {
                 DataTable dt = GetParameterTable(groupName);
-                if (dt != null)
+                // As in the ungrouped branch, a table without "key" and "val" columns is skipped.
+                if (dt != null && dt.Columns.Contains("key") && dt.Columns.Contains("val"))
                 {
-                    // Unlike the ungrouped branch, columns are not checked here, so a table
-                    // without "key"/"val" makes the indexer throw.
                     foreach (DataRow dr in dt.Rows)
                     {
                         string key = dr["key"] != null ? dr["key"].ToString() : "";
