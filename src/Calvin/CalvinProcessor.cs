@@ -257,14 +257,14 @@ namespace Zensaro.Data.Calvin
             CalvinProcessor processor = new CalvinProcessor(stream);
 
             // Write the magic number and format version
-            processor.WriteUByte((byte)59);
-            processor.WriteUByte((byte)1);
+            processor.WriteUByte(Calvin.MAGIC_NUMBER);
+            processor.WriteUByte(Calvin.FILE_FORMAT);
 
             // Write data group count of 0.
-            processor.WriteInt((int)0);
+            processor.WriteInt(0);
             // First data group position isn't known yet.
             long firstDataGroupPosition = stream.Position;
-            processor.WriteUInt((uint)0);
+            processor.WriteUInt(0);
             processor.WriteDataHeader(dataHeader);
             long nextDataGroupPosition = stream.Position;
 
@@ -633,7 +633,7 @@ namespace Zensaro.Data.Calvin
             int result;
             long curPos = file.Position;
             file.Position = 0;
-            if (file.ReadByte() == 0x3b)
+            if (file.ReadByte() == Calvin.MAGIC_NUMBER)
             {
                 result = 1;
             }
@@ -655,14 +655,14 @@ namespace Zensaro.Data.Calvin
         protected CalvinData ReadCalvinData(IList<DataGroupInfo> dataGroupInfos, bool readDataHeader = true)
         {
             byte magicNumber = ReadUByte();
-            if (magicNumber != 59)
+            if (magicNumber != Calvin.MAGIC_NUMBER)
             {
-                throw new InvalidDataException("Not a Calvin file; expected magic number " + 59 + ", found " + magicNumber + ".");
+                throw new InvalidDataException("Not a Calvin file; expected magic number " + Calvin.MAGIC_NUMBER + ", found " + magicNumber + ".");
             }
             byte version = ReadUByte();
-            if (version != 1)
+            if (version != Calvin.FILE_FORMAT)
             {
-                throw new InvalidDataException("Calvin data has unrecognized file format version: " + version + "; expected " + (byte)1);
+                throw new InvalidDataException("Calvin data has unrecognized file format version: " + version + "; expected " + Calvin.FILE_FORMAT);
             }
             int dataGroupCount = ReadInt();
             uint nextDataGroupOffset = ReadUInt();

@@ -107,8 +107,8 @@ namespace Zensaro.Data.Calvin
                     stream.Position = 0;
                 }
 
-                if (ReadUByte_Static(stream) != 59    // magic
-                    || ReadUByte_Static(stream) != 1) // version
+                if (ReadUByte_Static(stream) != Calvin.MAGIC_NUMBER
+                    || ReadUByte_Static(stream) != Calvin.FILE_FORMAT)
                 {
                     fileIdentifier = null;
 
@@ -397,8 +397,8 @@ namespace Zensaro.Data.Calvin
         #region FindParameter_NonCached
         static Boolean FindParameter_NonCached(Stream stream, String parameterName, out CachedParameter parameter)
         {
-            if (ReadUByte_Static(stream) != 59    // magic
-                || ReadUByte_Static(stream) != 1) // version
+            if (ReadUByte_Static(stream) != Calvin.MAGIC_NUMBER
+                || ReadUByte_Static(stream) != Calvin.FILE_FORMAT)
             {
                 parameter = null;
 
