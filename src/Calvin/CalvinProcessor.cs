@@ -325,7 +325,7 @@ namespace Zensaro.Data.Calvin
         protected sbyte ReadByte()
         {
             Data.ReadAll(stream, primitiveValueBuffer, 0, 1);
-            return Zensaro.Data.Calvin.Calvin.GetCalvinByte(primitiveValueBuffer);
+            return Calvin.GetCalvinByte(primitiveValueBuffer);
         }
 
         /// <summary>
@@ -335,7 +335,7 @@ namespace Zensaro.Data.Calvin
         protected byte ReadUByte()
         {
             Data.ReadAll(stream, primitiveValueBuffer, 0, 1);
-            return Zensaro.Data.Calvin.Calvin.GetCalvinUByte(primitiveValueBuffer);
+            return Calvin.GetCalvinUByte(primitiveValueBuffer);
         }
 
         /// <summary>
@@ -345,7 +345,7 @@ namespace Zensaro.Data.Calvin
         protected short ReadShort()
         {
             Data.ReadAll(stream, primitiveValueBuffer, 0, 2);
-            return Zensaro.Data.Calvin.Calvin.GetCalvinShort(primitiveValueBuffer, 0);
+            return Calvin.GetCalvinShort(primitiveValueBuffer, 0);
         }
 
         /// <summary>
@@ -355,7 +355,7 @@ namespace Zensaro.Data.Calvin
         protected ushort ReadUShort()
         {
             Data.ReadAll(stream, primitiveValueBuffer, 0, 2);
-            return Zensaro.Data.Calvin.Calvin.GetCalvinUShort(primitiveValueBuffer, 0);
+            return Calvin.GetCalvinUShort(primitiveValueBuffer, 0);
         }
 
         /// <summary>
@@ -365,7 +365,7 @@ namespace Zensaro.Data.Calvin
         protected int ReadInt()
         {
             Data.ReadAll(stream, primitiveValueBuffer, 0, 4);
-            return Zensaro.Data.Calvin.Calvin.GetCalvinInt(primitiveValueBuffer, 0);
+            return Calvin.GetCalvinInt(primitiveValueBuffer, 0);
         }
 
         /// <summary>
@@ -375,7 +375,7 @@ namespace Zensaro.Data.Calvin
         protected uint ReadUInt()
         {
             Data.ReadAll(stream, primitiveValueBuffer, 0, 4);
-            return Zensaro.Data.Calvin.Calvin.GetCalvinUInt(primitiveValueBuffer, 0);
+            return Calvin.GetCalvinUInt(primitiveValueBuffer, 0);
         }
 
         /// <summary>
@@ -385,7 +385,7 @@ namespace Zensaro.Data.Calvin
         protected float ReadFloat()
         {
             Data.ReadAll(stream, primitiveValueBuffer, 0, 4);
-            return Zensaro.Data.Calvin.Calvin.GetCalvinFloat(primitiveValueBuffer, 0);
+            return Calvin.GetCalvinFloat(primitiveValueBuffer, 0);
         }
 
         /// <summary>
@@ -401,7 +401,7 @@ namespace Zensaro.Data.Calvin
             }
             byte[] bytes = new byte[size];
             Data.ReadAll(stream, bytes, 0, bytes.Length);
-            return Zensaro.Data.Calvin.Calvin.GetCalvinStringContents(bytes);
+            return Calvin.GetCalvinStringContents(bytes);
         }
 
         /// <summary>
@@ -423,7 +423,7 @@ namespace Zensaro.Data.Calvin
             }
             byte[] bytes = new byte[charSize * 2];
             Data.ReadAll(stream, bytes, 0, bytes.Length);
-            return Zensaro.Data.Calvin.Calvin.GetCalvinWStringContents(bytes);
+            return Calvin.GetCalvinWStringContents(bytes);
         }
 
         /// <summary>
@@ -497,14 +497,14 @@ namespace Zensaro.Data.Calvin
             CalvinType calvinType;
             try
             {
-                calvinType = Zensaro.Data.Calvin.Calvin.ToCalvinType(calType);
+                calvinType = Calvin.ToCalvinType(calType);
             }
             catch (ArgumentException e)
             {
                 throw new InvalidDataException(e.Message, e);
             }
             // This is not null (so as to not evoke a NullReferenceException) and have an unsupported size.
-            if (size < Zensaro.Data.Calvin.Calvin.GetCalvinSize(calvinType))
+            if (size < Calvin.GetCalvinSize(calvinType))
             {
                 throw new InvalidDataException("Invalid size " + size + " for parameter value type " + calType + ".");
             }
@@ -512,23 +512,23 @@ namespace Zensaro.Data.Calvin
             switch (calvinType)
             {
                 case CalvinType.Byte:
-                    return new ByteParameter(name, Convert.ToSByte(Zensaro.Data.Calvin.Calvin.GetCalvinInt(bytes, 0)));
+                    return new ByteParameter(name, Convert.ToSByte(Calvin.GetCalvinInt(bytes, 0)));
                 case CalvinType.UByte:
-                    return new UByteParameter(name, Convert.ToByte(Zensaro.Data.Calvin.Calvin.GetCalvinUInt(bytes, 0)));
+                    return new UByteParameter(name, Convert.ToByte(Calvin.GetCalvinUInt(bytes, 0)));
                 case CalvinType.Short:
-                    return new ShortParameter(name, Convert.ToInt16(Zensaro.Data.Calvin.Calvin.GetCalvinInt(bytes, 0)));
+                    return new ShortParameter(name, Convert.ToInt16(Calvin.GetCalvinInt(bytes, 0)));
                 case CalvinType.UShort:
-                    return new UShortParameter(name, Convert.ToUInt16(Zensaro.Data.Calvin.Calvin.GetCalvinUInt(bytes, 0)));
+                    return new UShortParameter(name, Convert.ToUInt16(Calvin.GetCalvinUInt(bytes, 0)));
                 case CalvinType.Int:
-                    return new IntParameter(name, Zensaro.Data.Calvin.Calvin.GetCalvinInt(bytes, 0));
+                    return new IntParameter(name, Calvin.GetCalvinInt(bytes, 0));
                 case CalvinType.UInt:
-                    return new UIntParameter(name, Zensaro.Data.Calvin.Calvin.GetCalvinUInt(bytes, 0));
+                    return new UIntParameter(name, Calvin.GetCalvinUInt(bytes, 0));
                 case CalvinType.Float:
-                    return new FloatParameter(name, Zensaro.Data.Calvin.Calvin.GetCalvinFloat(bytes, 0));
+                    return new FloatParameter(name, Calvin.GetCalvinFloat(bytes, 0));
                 case CalvinType.String:
-                    return new StringParameter(name, calvinType, Zensaro.Data.Calvin.Calvin.GetCalvinStringContents(bytes), size);
+                    return new StringParameter(name, calvinType, Calvin.GetCalvinStringContents(bytes), size);
                 case CalvinType.WString:
-                    return new StringParameter(name, calvinType, Zensaro.Data.Calvin.Calvin.GetCalvinWStringContents(bytes), size);
+                    return new StringParameter(name, calvinType, Calvin.GetCalvinWStringContents(bytes), size);
                 default:
                     throw new NotImplementedException("Unrecognized Calvin type: " + calvinType);
             }
@@ -910,7 +910,7 @@ namespace Zensaro.Data.Calvin
         /// <param name="value">A C# <c>sbyte</c> value.</param>
         protected void WriteByte(sbyte value)
         {
-            Zensaro.Data.Calvin.Calvin.SetCalvinByte(primitiveValueBuffer, value);
+            Calvin.SetCalvinByte(primitiveValueBuffer, value);
             stream.Write(primitiveValueBuffer, 0, 1);
         }
 
@@ -920,7 +920,7 @@ namespace Zensaro.Data.Calvin
         /// <param name="value">A C# <c>byte</c> value.</param>
         protected void WriteUByte(byte value)
         {
-            Zensaro.Data.Calvin.Calvin.SetCalvinUByte(primitiveValueBuffer, value);
+            Calvin.SetCalvinUByte(primitiveValueBuffer, value);
             stream.Write(primitiveValueBuffer, 0, 1);
         }
 
@@ -930,7 +930,7 @@ namespace Zensaro.Data.Calvin
         /// <param name="value">A C# <c>short</c> value.</param>
         protected void WriteShort(short value)
         {
-            Zensaro.Data.Calvin.Calvin.SetCalvinShort(primitiveValueBuffer, value);
+            Calvin.SetCalvinShort(primitiveValueBuffer, value);
             stream.Write(primitiveValueBuffer, 0, 2);
         }
 
@@ -940,7 +940,7 @@ namespace Zensaro.Data.Calvin
         /// <param name="value">A C# <c>ushort</c> value.</param>
         protected void WriteUShort(ushort value)
         {
-            Zensaro.Data.Calvin.Calvin.SetCalvinUShort(primitiveValueBuffer, value);
+            Calvin.SetCalvinUShort(primitiveValueBuffer, value);
             stream.Write(primitiveValueBuffer, 0, 2);
         }
 
@@ -950,7 +950,7 @@ namespace Zensaro.Data.Calvin
         /// <param name="value">A C# <c>int</c> value.</param>
         protected void WriteInt(int value)
         {
-            Zensaro.Data.Calvin.Calvin.SetCalvinInt(primitiveValueBuffer, value);
+            Calvin.SetCalvinInt(primitiveValueBuffer, value);
             stream.Write(primitiveValueBuffer, 0, 4);
         }
 
@@ -960,7 +960,7 @@ namespace Zensaro.Data.Calvin
         /// <param name="value">A C# <c>uint</c> value.</param>
         protected void WriteUInt(uint value)
         {
-            Zensaro.Data.Calvin.Calvin.SetCalvinUInt(primitiveValueBuffer, value);
+            Calvin.SetCalvinUInt(primitiveValueBuffer, value);
             stream.Write(primitiveValueBuffer, 0, 4);
         }
 
@@ -970,7 +970,7 @@ namespace Zensaro.Data.Calvin
         /// <param name="value">A C# <c>float</c> value.</param>
         protected void WriteFloat(float value)
         {
-            Zensaro.Data.Calvin.Calvin.SetCalvinFloat(primitiveValueBuffer, value);
+            Calvin.SetCalvinFloat(primitiveValueBuffer, value);
             stream.Write(primitiveValueBuffer, 0, 4);
         }
 
@@ -983,7 +983,7 @@ namespace Zensaro.Data.Calvin
             WriteInt(value.Length);
             byte[] bytes = new byte[value.Length];
 
-            Zensaro.Data.Calvin.Calvin.SetCalvinStringContents(bytes, value);
+            Calvin.SetCalvinStringContents(bytes, value);
             stream.Write(bytes, 0, bytes.Length);
         }
 
@@ -1053,21 +1053,21 @@ namespace Zensaro.Data.Calvin
                 case CalvinType.Byte:
                 case CalvinType.Short:
                 case CalvinType.Int:
-                    Zensaro.Data.Calvin.Calvin.SetCalvinInt(bytes, Convert.ToInt32(parameter.ValueObject));
+                    Calvin.SetCalvinInt(bytes, Convert.ToInt32(parameter.ValueObject));
                     break;
                 case CalvinType.UByte:
                 case CalvinType.UShort:
                 case CalvinType.UInt:
-                    Zensaro.Data.Calvin.Calvin.SetCalvinUInt(bytes, Convert.ToUInt32(parameter.ValueObject));
+                    Calvin.SetCalvinUInt(bytes, Convert.ToUInt32(parameter.ValueObject));
                     break;
                 case CalvinType.Float:
-                    Zensaro.Data.Calvin.Calvin.SetCalvinFloat(bytes, ((Parameter<float>)parameter).Value);
+                    Calvin.SetCalvinFloat(bytes, ((Parameter<float>)parameter).Value);
                     break;
                 case CalvinType.String:
-                    Zensaro.Data.Calvin.Calvin.SetCalvinStringContents(bytes, ((Parameter<string>)parameter).Value);
+                    Calvin.SetCalvinStringContents(bytes, ((Parameter<string>)parameter).Value);
                     break;
                 case CalvinType.WString:
-                    Zensaro.Data.Calvin.Calvin.SetCalvinWStringContents(bytes, ((Parameter<string>)parameter).Value);
+                    Calvin.SetCalvinWStringContents(bytes, ((Parameter<string>)parameter).Value);
                     break;
                 default:
                     throw new NotImplementedException("Unrecognized Calvin type: " + calvinType);
@@ -1075,7 +1075,7 @@ namespace Zensaro.Data.Calvin
 
             stream.Write(bytes, 0, bytes.Length);
 
-            WriteWString(Zensaro.Data.Calvin.Calvin.ToMIMEType(calvinType));
+            WriteWString(Calvin.ToMIMEType(calvinType));
         }
 
         /// <summary>
@@ -1497,7 +1497,7 @@ namespace Zensaro.Data.Calvin
             IEnumerator<DataGroupInfo> dataGroupInfoIter = DataGroupInfos.GetEnumerator();
             DataGroupInfo dataGroupInfo = dataGroupInfoIter.MoveNext() ? dataGroupInfoIter.Current : null;
             //First Calvin version/format.
-            stream.Position = 2 * Zensaro.Data.Calvin.Calvin.GetCalvinSize(CalvinType.UByte);
+            stream.Position = 2 * Calvin.GetCalvinSize(CalvinType.UByte);
             // DataGroup count
             WriteInt(DataGroupInfos.Count);
             // First DataGroup offset
@@ -1635,7 +1635,7 @@ namespace Zensaro.Data.Calvin
             {
                 get
                 {
-                    return (uint)((long)Position + Zensaro.Data.Calvin.Calvin.GetCalvinSize(CalvinType.UInt));
+                    return (uint)((long)Position + Calvin.GetCalvinSize(CalvinType.UInt));
                 }
             }
 
@@ -1649,7 +1649,7 @@ namespace Zensaro.Data.Calvin
             {
                 get
                 {
-                    return (uint)((long)DataSetOffsetPosition + Zensaro.Data.Calvin.Calvin.GetCalvinSize(CalvinType.UInt));
+                    return (uint)((long)DataSetOffsetPosition + Calvin.GetCalvinSize(CalvinType.UInt));
                 }
             }
 
@@ -1693,7 +1693,7 @@ namespace Zensaro.Data.Calvin
             {
                 get
                 {
-                    return (uint)((long)Position + Zensaro.Data.Calvin.Calvin.GetCalvinSize(CalvinType.UInt));
+                    return (uint)((long)Position + Calvin.GetCalvinSize(CalvinType.UInt));
                 }
             }
 
@@ -2389,7 +2389,7 @@ namespace Zensaro.Data.Calvin
                         if (column1.Type != column2.Type)
                         {
                             throw new ArgumentException("Column " + c + " has different types: " +
-                              Zensaro.Data.Calvin.Calvin.ToMIMEType(column1.Type) + " and " + Zensaro.Data.Calvin.Calvin.ToMIMEType(column2.Type) + ".");
+                              Calvin.ToMIMEType(column1.Type) + " and " + Calvin.ToMIMEType(column2.Type) + ".");
                         }
                         if (column1.Size != column2.Size)
                         {
