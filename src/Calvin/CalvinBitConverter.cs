@@ -47,11 +47,8 @@ namespace Zensaro.Data.Calvin
     public byte[] GetBytes(ushort n)
     {
       byte[] result = new byte[2];
-      unchecked
-      {
-        ushort[] buf = {(ushort) n};
-        Copy(result, 0, result.Length, buf);
-      }
+      ushort[] buf = { n };
+      Copy(result, 0, result.Length, buf);
       return result;
     }
 
@@ -76,11 +73,8 @@ namespace Zensaro.Data.Calvin
     public byte[] GetBytes(uint n)
     {
       byte[] result = new byte[4];
-      unchecked
-      {
-        uint[] buf = {(uint) n};
-        Copy(result, 0, result.Length, buf);
-      }
+      uint[] buf = { n };
+      Copy(result, 0, result.Length, buf);
       return result;
     }
 
@@ -105,11 +99,8 @@ namespace Zensaro.Data.Calvin
     public byte[] GetBytes(ulong n)
     {
       byte[] result = new byte[8];
-      unchecked
-      {
-        ulong[] buf = {(ulong) n};
-        Copy(result, 0, result.Length, buf);
-      }
+      ulong[] buf = { n };
+      Copy(result, 0, result.Length, buf);
       return result;
     }
 
@@ -182,11 +173,8 @@ namespace Zensaro.Data.Calvin
     /// <param name="index">The index.</param>
     public void GetBytes(ushort n, byte[] result, int index)
     {
-      unchecked
-      {
-        ushort[] buf = {(ushort) n};
-        Copy(result, index, 2, buf);
-      }
+      ushort[] buf = { n };
+      Copy(result, index, 2, buf);
     }
 
     /// <summary>
@@ -209,11 +197,8 @@ namespace Zensaro.Data.Calvin
     /// <param name="index">The index.</param>
     public void GetBytes(uint n, byte[] result, int index)
     {
-      unchecked
-      {
-        uint[] buf = {(uint) n};
-        Copy(result, index, 4, buf);
-      }
+      uint[] buf = { n };
+      Copy(result, index, 4, buf);
     }
 
     /// <summary>
@@ -236,11 +221,8 @@ namespace Zensaro.Data.Calvin
     /// <param name="index">The index.</param>
     public void GetBytes(ulong n, byte[] result, int index)
     {
-      unchecked
-      {
-        ulong[] buf = {(ulong) n};
-        Copy(result, index, 8, buf);
-      }
+      ulong[] buf = { n };
+      Copy(result, index, 8, buf);
     }
 
     /// <summary>

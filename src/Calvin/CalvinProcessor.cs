@@ -857,7 +857,7 @@ namespace Zensaro.Data.Calvin
                 }
             }
             uint rowCount = rowEnd - rowStart;
-            using (IDataSetCursor dataSetCursor = OpenDataSet(dataGroupName, dataSetName, Math.Max(rowCount, (uint)1), true))
+            using (IDataSetCursor dataSetCursor = OpenDataSet(dataGroupName, dataSetName, Math.Max(rowCount, 1), true))
             {
                 for (uint row = 0; row < rowCount; row++)
                 {
@@ -1501,7 +1501,7 @@ namespace Zensaro.Data.Calvin
             // DataGroup count
             WriteInt(DataGroupInfos.Count);
             // First DataGroup offset
-            WriteUInt((uint)(dataGroupInfo != null ? dataGroupInfo.Position : 0));
+            WriteUInt(dataGroupInfo != null ? dataGroupInfo.Position : 0);
             while (dataGroupInfo != null)
             {
                 DataGroupInfo nextDataGroupInfo = dataGroupInfoIter.MoveNext() ? dataGroupInfoIter.Current : null;
@@ -1509,9 +1509,9 @@ namespace Zensaro.Data.Calvin
                 DataSetInfo dataSetInfo = dataSetInfoIter.MoveNext() ? dataSetInfoIter.Current : null;
                 // Next DataGroup offset
                 stream.Position = dataGroupInfo.Position;
-                WriteUInt((uint)(nextDataGroupInfo != null ? nextDataGroupInfo.Position : 0));
+                WriteUInt(nextDataGroupInfo != null ? nextDataGroupInfo.Position : 0);
                 // First DataSet offset
-                WriteUInt((uint)(dataSetInfo != null ? dataSetInfo.Position : 0));
+                WriteUInt(dataSetInfo != null ? dataSetInfo.Position : 0);
                 // DataSet count
                 WriteInt(dataGroupInfo.DataSetInfos.Count);
                 while (dataSetInfo != null)
@@ -1522,7 +1522,7 @@ namespace Zensaro.Data.Calvin
                     // Data offset
                     WriteUInt(dataSetInfo.DataOffset);
                     // Next DataSet offset
-                    WriteUInt((uint)(nextDataSetInfo != null ? nextDataSetInfo.Position : 0));
+                    WriteUInt(nextDataSetInfo != null ? nextDataSetInfo.Position : 0);
                     dataSetInfo = nextDataSetInfo;
                 }
                 dataGroupInfo = nextDataGroupInfo;
