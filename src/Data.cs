@@ -21,13 +21,13 @@ namespace Zensaro.Data
         {
             // Only the first half is walked, each slot swapping with its mirror; with index 4 and
             // count 5, 4↔8 and 5↔7 swap while 6 stays.
-            int num = index + count / 2;
-            for (int i = index; i < num; i++)
+            int middle = index + count / 2;
+            for (int i = index; i < middle; i++)
             {
-                int num2 = index + (count - (i - index) - 1);
-                T val = source[i];
-                source[i] = source[num2];
-                source[num2] = val;
+                int mirror = index + (count - (i - index) - 1);
+                T swapped = source[i];
+                source[i] = source[mirror];
+                source[mirror] = swapped;
             }
         }
 
@@ -35,16 +35,16 @@ namespace Zensaro.Data
         {
             // Keeps reading until count bytes have been delivered, advancing offset past each
             // partial read.
-            for (int num = stream.Read(buffer, offset, count); num < count; num = stream.Read(buffer, offset, count))
+            for (int read = stream.Read(buffer, offset, count); read < count; read = stream.Read(buffer, offset, count))
             {
                 // A zero-byte read means the stream ended before enough data arrived.
-                if (num == 0 && count != 0)
+                if (read == 0 && count != 0)
                 {
                     throw new EndOfStreamException("End of stream reached with " + count + " remaining bytes requested.");
                 }
 
-                offset += num;
-                count -= num;
+                offset += read;
+                count -= read;
             }
         }
 
