@@ -1,5 +1,3 @@
-using Zensaro.Data;
-
 namespace Zensaro.Data.Calvin
 {
     /// <summary>

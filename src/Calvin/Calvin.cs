@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 
-using Zensaro.Data;
-
 namespace Zensaro.Data.Calvin
 {
     public static class Calvin

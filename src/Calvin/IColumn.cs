@@ -1,5 +1,4 @@
 using System;
-using Zensaro.Data.Calvin;
 
 namespace Zensaro.Data.Calvin
 {

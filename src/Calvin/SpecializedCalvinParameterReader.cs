@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
-using Zensaro.Data.Calvin;
 
 namespace Zensaro.Data.Calvin
 {

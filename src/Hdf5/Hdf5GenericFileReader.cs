@@ -1,7 +1,4 @@
-using HDF5DotNet;
-using System;
 using System.Collections.Generic;
-using System.Xml.Serialization;
 using System.Data;
 
 namespace Zensaro.Data.Hdf5
