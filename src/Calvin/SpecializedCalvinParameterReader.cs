@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 
 namespace Zensaro.Data.Calvin
@@ -113,10 +112,10 @@ namespace Zensaro.Data.Calvin
                     return false;
                 }
 
-                ReadInt_Static(stream); // fileSize
-                ReadUInt_Static(stream); // headerPos
+                ReadInt_Static(stream); // data group count
+                ReadUInt_Static(stream); // first data group offset
 
-                ReadString_Static(stream); // locale
+                ReadString_Static(stream); // data type identifier
                 fileIdentifier = ReadString_Static(stream);
 
                 return true;
@@ -235,7 +234,7 @@ namespace Zensaro.Data.Calvin
                 throw new InvalidDataException("Invalid parameter size: " + valueSize);
             }
 
-            String typeString = SpecializedCalvinParameterReader.ReadWString_Static(stream);
+            String typeString = ReadWString_Static(stream);
             CalvinType type;
 
             try
@@ -330,7 +329,7 @@ namespace Zensaro.Data.Calvin
                 throw new InvalidDataException("Invalid parameter size: " + valueSize);
             }
 
-            String typeString = SpecializedCalvinParameterReader.ReadWString_Static(stream);
+            String typeString = ReadWString_Static(stream);
             CalvinType type;
 
             try
@@ -403,8 +402,8 @@ namespace Zensaro.Data.Calvin
                 return false;
             }
 
-            ReadInt_Static(stream); // fileSize
-            ReadUInt_Static(stream); // headerPos
+            ReadInt_Static(stream); // data group count
+            ReadUInt_Static(stream); // first data group offset
 
             if (FindInDataHeader(stream, parameterName, out parameter))
             {
@@ -419,10 +418,10 @@ namespace Zensaro.Data.Calvin
         #region FindInDataHeader
         static Boolean FindInDataHeader(Stream stream, String parameterName, out CachedParameter parameter)
         {
-            ReadString_Static(stream); // Guid string.
-            ReadString_Static(stream); // Locale string.
-            ReadWString_Static(stream); // Data type.
-            ReadWString_Static(stream); // File creator identifier.
+            ReadString_Static(stream); // Data type identifier.
+            ReadString_Static(stream); // File identifier (GUID).
+            ReadWString_Static(stream); // Creation date and time.
+            ReadWString_Static(stream); // Locale.
 
             Int32 parameterCount;
             {
@@ -438,10 +437,9 @@ namespace Zensaro.Data.Calvin
                     }
                 }
             }
-            Int32 dataSetCount = ReadInt_Static(stream);
-            List<DataHeader> dataSetHeaders = new List<DataHeader>(dataSetCount);
+            Int32 parentCount = ReadInt_Static(stream);
 
-            for (Int32 j = 0; j < dataSetCount; j++)
+            for (Int32 j = 0; j < parentCount; j++)
             {
                 if (FindInDataHeader(stream, parameterName, out parameter))
                 {
