@@ -736,7 +736,6 @@ namespace Zensaro.Data.Hdf5
         {
             TableInfo tableInfo = H5TB.getTableInfo(h5, table);
             long nFields = tableInfo.nFields;
-            long nRecords = tableInfo.nRecords;
             
              H5DataTypeId compoundTypeID = H5T.create(H5T.CreateClass.COMPOUND, (int)typeSize);
             
@@ -831,7 +830,6 @@ namespace Zensaro.Data.Hdf5
         {
             TableInfo tableInfo = H5TB.getTableInfo(h5, table);
             long nFields = tableInfo.nFields;
-            long nRecords = tableInfo.nRecords;
             
              H5DataTypeId compoundTypeID = H5T.create(H5T.CreateClass.COMPOUND, (int)typeSize);
             
@@ -888,7 +886,6 @@ namespace Zensaro.Data.Hdf5
             H5DataTypeId dsTypeId = null;
             H5DataSpaceId dsSpaceId = null;
             H5DataTypeId typeId = null;
-            H5DataTypeId compoundTypeID = null;
             try
             {
                 dsId = H5D.open(_h5, table);
@@ -930,8 +927,6 @@ namespace Zensaro.Data.Hdf5
             }
             finally
             {
-                if(compoundTypeID != null)
-                    H5T.close(compoundTypeID);
                 if(typeId != null)
                     H5T.close(typeId);
                 if(dsTypeId != null)
@@ -956,7 +951,6 @@ namespace Zensaro.Data.Hdf5
             H5DataTypeId dsTypeId = null;
             H5DataSpaceId dsSpaceId = null;
             H5DataTypeId typeId = null;
-            H5DataTypeId compoundTypeID = null;
             try
             {
                 dsId = H5D.open(_h5, table);
@@ -998,8 +992,6 @@ namespace Zensaro.Data.Hdf5
             }
             finally
             {
-                if (compoundTypeID != null)
-                    H5T.close(compoundTypeID);
                 if (typeId != null)
                     H5T.close(typeId);
                 if (dsTypeId != null)

@@ -81,7 +81,6 @@ namespace HDF5DotNet
     public class TableInfo
     {
         public long nFields;
-        public long nRecords;
     }
 
     public enum H5IndexType
@@ -288,7 +287,6 @@ namespace HDF5DotNet
             return new TableInfo
             {
                 nFields = table.Type.Compound.Members.Length,
-                nRecords = (long)table.Space.Dimensions.Aggregate(1UL, (product, dim) => product * dim),
             };
         }
     }
