@@ -1930,19 +1930,19 @@ namespace Zensaro.Data.Calvin
                 uint newBufferRowIndex;
                 // The buffer changes when resetting, when no row was current before,
                 // or when the new row lies outside the current buffer.
-                bool loaded;
+                bool bufferChanges;
                 if (value == -1)
                 //Reseting, starting over with cursor
                 {
                     newBufferRowIndex = 0;
-                    loaded = true;
+                    bufferChanges = true;
                 }
                 else //value >= 0
                 {
                     newBufferRowIndex = (uint)(value / bufferRowCount) * bufferRowCount;
-                    loaded = Row < 0 || newBufferRowIndex != bufferRowIndex;
+                    bufferChanges = Row < 0 || newBufferRowIndex != bufferRowIndex;
                 }
-                if (loaded)
+                if (bufferChanges)
                 {
                     if (Row >= 0)
                     {
@@ -1952,7 +1952,7 @@ namespace Zensaro.Data.Calvin
                     bufferRowIndex = newBufferRowIndex;
                 }
                 row = value;
-                if (loaded && value >= 0)
+                if (bufferChanges && value >= 0)
                 {
                     LoadBuffer();
                 }
