@@ -240,8 +240,7 @@ namespace Zensaro.Data.Calvin
 
         public static string GetCalvinStringContents(this byte[] bytes, int index, int count)
         {
-            // FromCString presumably cuts at an embedded terminator, so the returned string may be
-            // shorter than count.
+            // FromCString cuts at the first null, so the returned string may be shorter than count.
             return STRING_ENCODING.GetString(bytes, index, count).FromCString();
         }
 

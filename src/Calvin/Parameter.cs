@@ -111,7 +111,7 @@ namespace Zensaro.Data.Calvin
     }
 
     /// <summary>
-    /// Represents a Calvin byte parameter as a C# <c>byte</c>.
+    /// Represents a Calvin byte parameter as a C# <c>sbyte</c>.
     /// </summary>
     public class ByteParameter : Parameter<sbyte>, IIntegerParameter {
         private sbyte value;
